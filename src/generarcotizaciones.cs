@@ -29,6 +29,11 @@ namespace GeneXus.Programs {
          dsDefault = context.GetDataStore("Default");
       }
 
+      public static void Main( )
+      {
+         new generarcotizaciones().execute();
+      }
+
       public void release( )
       {
       }
