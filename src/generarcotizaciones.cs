@@ -110,9 +110,9 @@ namespace GeneXus.Programs {
                AV12fecha = AV10CotizacionFecha;
             }
             AV8cotizacion = 0;
-            // Repeats until a non-zero rate is parsed, stepping back one day per attempt. There is
-            // no bound on how far back it goes.
-            while ( AV8cotizacion == Convert.ToDecimal( 0 ) )
+            // Repeats until a non-zero rate is parsed, stepping back one day per attempt, at most
+            // 15 days back: a holiday week with its weekends leaves nine days without a file.
+            while ( ( AV8cotizacion == Convert.ToDecimal( 0 ) ) && ( AV12fecha > DateTimeUtil.DAdd( AV10CotizacionFecha, -15) ) )
             {
                AV17httpclient.Host = "bcu.gub.uy";
                GXt_char1 = AV14FechaString;
@@ -130,13 +130,23 @@ namespace GeneXus.Programs {
                AV9cotizaciones = AV17httpclient.ToString();
                // Reads 13 characters starting just after the "$" label, trims them and turns the
                // decimal comma into a point. For example, "  38,123" parses to 38.123. If the
-               // label is missing, StringSearch returns 0, so the read starts at position 49 of
-               // the whole response.
+               // label is missing, StringSearch returns 0 and the rate stays 0.
                AV15index = (short)(StringUtil.StringSearch( AV9cotizaciones, "ESTADOS UNIDOS   DLS. USA BILLETE       2225  $", 1)+48);
-               AV8cotizacion = NumberUtil.Val( StringUtil.StringReplace( StringUtil.Trim( StringUtil.Substring( AV9cotizaciones, AV15index+1, 13)), ",", "."), ".");
+               if ( AV15index > 48 )
+               {
+                  AV8cotizacion = NumberUtil.Val( StringUtil.StringReplace( StringUtil.Trim( StringUtil.Substring( AV9cotizaciones, AV15index+1, 13)), ",", "."), ".");
+               }
                // Steps back after every attempt, including the one that succeeded, so the line
                // after the loop has to undo one step.
                AV12fecha = DateTimeUtil.DAdd( AV12fecha, -(1));
+            }
+            if ( AV8cotizacion == Convert.ToDecimal( 0 ) )
+            {
+               // No file of the last 15 days gave a rate: the fill stops here, keeping the days
+               // already filled, and the next run starts again from this day.
+               context.Gx_err = 1;
+               GX_msglist.addItem("Sin cotizacion : "+context.localUtil.DToC( AV10CotizacionFecha, 2, "/"));
+               break;
             }
             // Restores the day whose file produced the rate. For example, if Saturday fails and
             // Friday succeeds, the loop leaves Thursday and this gives Friday.

@@ -49,13 +49,13 @@ public class GenerarCotizacionesTests : IDisposable
 
    static string Filled( DateTime day, DateTime noUsd ) => Row("USD", day, Rate(Real(day, noUsd)), Real(day, noUsd), false);
 
-   // Writes a file for each weekday of the last four weeks; the one of noUsd lacks the USD line.
+   // Writes a file for each weekday of the last four weeks; the one of noUsd lacks the USD line, and has another rate where it would be.
    void WriteFiles( DateTime noUsd )
    {
       for ( var day = Today.AddDays(-28); day < Today; day = day.AddDays(1) )
          if ( !Weekend(day) )
             File.WriteAllText(Path.Combine(folder, day.ToString("'oicot'ddMMyy'.txt'")), day == noUsd
-               ? "COTIZACIONES DEL DIA\nNo hay cotizacion del dolar en este archivo del banco central\n"
+               ? "BRASIL           REAL BILLETE           1001  $        7,012        7,644\n"
                : $"COTIZACIONES DEL DIA\nESTADOS UNIDOS   DLS. USA BILLETE       2225  $       {Rate(day).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')}       99,999\n");
    }
 
@@ -111,6 +111,17 @@ public class GenerarCotizacionesTests : IDisposable
       WriteFiles(DateTime.MinValue);
       Run(() => new generarcotizaciones().execute());
       Assert.Equal(new[] { Row("USD", Yesterday, 40.5m, Yesterday, true) }, Rows());
+   }
+
+   [Fact]
+   public void WithNoRateInFifteenDaysStopsAtThatDayAndSetsTheError( )
+   {
+      Store("USD", Today.AddDays(-3));
+      var context = new GxContext();
+      DataStoreUtil.LoadDataStores(context);
+      Run(() => new generarcotizaciones(context).execute());
+      Assert.Equal(new[] { Row("USD", Today.AddDays(-3), 40.5m, Today.AddDays(-3), true) }, Rows());
+      Assert.Equal(1, context.Gx_err);
    }
 
    [Fact]
