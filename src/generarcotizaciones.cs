@@ -112,7 +112,7 @@ namespace GeneXus.Programs {
             AV8cotizacion = 0;
             // Repeats until a non-zero rate is parsed, stepping back one day per attempt, at most
             // 15 days back: a holiday week with its weekends leaves nine days without a file.
-            while ( ( AV8cotizacion == Convert.ToDecimal( 0 ) ) && ( AV12fecha > DateTimeUtil.DAdd( AV10CotizacionFecha, -15) ) )
+            while ( ( AV8cotizacion == 0 ) && ( AV12fecha > DateTimeUtil.DAdd( AV10CotizacionFecha, -15) ) )
             {
                AV17httpclient.Host = "bcu.gub.uy";
                GXt_char1 = AV14FechaString;
@@ -121,7 +121,7 @@ namespace GeneXus.Programs {
                new prcconvnumeroastring2d(context ).execute( (short)(DateTimeUtil.Month( AV12fecha)), out  GXt_char2) ;
                // Builds the day and month strings, then the last two digits of the year. For
                // example, year 2024 trimmed to "2024" yields "24".
-               AV14FechaString = GXt_char1 + GXt_char2 + StringUtil.Substring( StringUtil.Trim( StringUtil.Str( (decimal)(DateTimeUtil.Year( AV12fecha)), 10, 0)), 3, 2);
+               AV14FechaString = GXt_char1 + GXt_char2 + StringUtil.Substring( StringUtil.Trim( StringUtil.Str( DateTimeUtil.Year( AV12fecha), 10, 0)), 3, 2);
                // The request path is "/Cotizaciones/oicot" plus the date string plus ".txt", one
                // file per day.
                AV16post = "/Cotizaciones/oicot" + StringUtil.Trim( AV14FechaString) + ".txt";
@@ -140,7 +140,7 @@ namespace GeneXus.Programs {
                // after the loop has to undo one step.
                AV12fecha = DateTimeUtil.DAdd( AV12fecha, -(1));
             }
-            if ( AV8cotizacion == Convert.ToDecimal( 0 ) )
+            if ( AV8cotizacion == 0 )
             {
                // No file of the last 15 days gave a rate: the fill stops here, keeping the days
                // already filled, and the next run starts again from this day.
@@ -198,7 +198,7 @@ namespace GeneXus.Programs {
                if ( pr_default.getStatus(3) == 1 )
                {
                   context.Gx_err = 1;
-                  Gx_emsg = (string)(context.GetMessage( "GXM_noupdate", ""));
+                  Gx_emsg = context.GetMessage( "GXM_noupdate", "");
                }
                else
                {

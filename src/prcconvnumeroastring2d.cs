@@ -24,7 +24,7 @@ namespace GeneXus.Programs {
       void executePrivate( )
       {
          // A day or month below 10 gets a leading zero, so 7 gives "07" and 12 gives "12".
-         AV9String = StringUtil.Trim( StringUtil.Str( (decimal)(AV8Numero), 4, 0));
+         AV9String = StringUtil.Trim( StringUtil.Str( AV8Numero, 4, 0));
          if ( AV8Numero < 10 )
          {
             AV9String = "0" + AV9String;
