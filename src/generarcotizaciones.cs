@@ -115,9 +115,7 @@ namespace GeneXus.Programs {
             while ( ( AV8cotizacion == 0 ) && ( AV12fecha > DateTimeUtil.DAdd( AV10CotizacionFecha, -15) ) )
             {
                AV17httpclient.Host = "bcu.gub.uy";
-               GXt_char1 = AV14FechaString;
                new prcconvnumeroastring2d(context ).execute( (short)(DateTimeUtil.Day( AV12fecha)), out  GXt_char1) ;
-               GXt_char2 = AV14FechaString;
                new prcconvnumeroastring2d(context ).execute( (short)(DateTimeUtil.Month( AV12fecha)), out  GXt_char2) ;
                // Builds the day and month strings, then the last two digits of the year. For
                // example, year 2024 trimmed to "2024" yields "24".
@@ -229,7 +227,6 @@ namespace GeneXus.Programs {
 
       public override void initialize( )
       {
-         scmdbuf = "";
          P00612_A415CotizacionMoneda = new string[] {""} ;
          P00612_A416CotizacionFecha = new DateTime[] {DateTime.MinValue} ;
          A415CotizacionMoneda = "";
@@ -269,17 +266,14 @@ namespace GeneXus.Programs {
          // earlier date as its limit.
          Gx_date = DateTimeUtil.Today( context);
          /* GeneXus formulas */
-         Gx_date = DateTimeUtil.Today( context) ;
          context.Gx_err = 0;
       }
 
       private short AV20GXLvl1 ;
       private short AV15index ;
       private short AV22GXLvl37 ;
-      private int GX_INS90 ;
       private decimal AV8cotizacion ;
       private decimal A417CotizacionTipoCambio ;
-      private string scmdbuf ;
       private string GXt_char1 ;
       private string GXt_char2 ;
       private string Gx_emsg ;
