@@ -82,7 +82,7 @@ namespace GeneXus.Programs {
             A416CotizacionFecha = P00612_A416CotizacionFecha[0];
             AV20GXLvl1 = 1;
             AV11CotizacionFechaDesde = DateTimeUtil.DAdd( A416CotizacionFecha, 1);
-            if (true) break;
+            break;
          }
          pr_default.close(0);
          if ( (AV20GXLvl1==0) )
@@ -176,7 +176,7 @@ namespace GeneXus.Programs {
                // are refreshed.
                dsDefault.SmartCacheProvider.SetUpdated("Cotizacion");
                /* End For */
-               if (true) break;
+               break;
             }
             pr_default.close(1);
             // Insert path, reached only when P00613 found no USD row for this date.
